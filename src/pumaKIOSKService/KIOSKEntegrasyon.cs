@@ -2,12 +2,10 @@ using System;
 using System.Collections.Generic;
 using System.Data.SqlClient;
 //
-using pumaCari;
 using pumaEntegrasyon;
 using pumaGenel;
 using pumaKIOSK_DB;
 using pumaMerkez;
-using pumaStok;
 using pumaSistem;
 
 

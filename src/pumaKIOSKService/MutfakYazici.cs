@@ -84,7 +84,7 @@ namespace pumaKIOSKService
 			}
 		}
 
-		public void Yazdir()
+		public string Yazdir()
 		{
 			string strData = "";
 			foreach(DataRow dr in m_datKalem.Rows)
@@ -93,6 +93,7 @@ namespace pumaKIOSKService
                 string strSatir = this.SatirYaz(dr);
 				strData += strSatir + Environment.NewLine;
 			}
+			return strData;
 		}
 
 		private string SatirYaz(DataRow dr)

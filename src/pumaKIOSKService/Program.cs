@@ -49,7 +49,7 @@ namespace pumaKIOSKService
         /// </summary>
 		public static void pumaKIOSKService_Init()
 		{
-			Program.strConfigFile = AppDomain.CurrentDomain.BaseDirectory + AppDomain.CurrentDomain.FriendlyName + ".config";
+			Program.strConfigFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, AppDomain.CurrentDomain.FriendlyName + ".config");
 			Program.strConStr = pumaGenel.MsSqlConn.ReadDefaultSetting(Program.strConfigFile);
         }
 

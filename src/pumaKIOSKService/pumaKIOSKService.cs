@@ -12,11 +12,9 @@ using System.Runtime.Serialization;
 using System.Runtime.Serialization.Formatters.Binary;
 //
 using pumaKIOSK_DB ;
-using pumaCari ;
 using pumaEntegrasyon ;
 using pumaMerkez ;
 using pumaSistem ;
-using pumaStok ;
 
 namespace pumaKIOSKService
 {

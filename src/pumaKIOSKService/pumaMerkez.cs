@@ -1,0 +1,7 @@
+namespace pumaMerkez
+{
+	public interface IMasterKood
+	{
+		string Firma { get; set; }
+	}
+}
