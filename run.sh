@@ -5,7 +5,7 @@
 #   bash run.sh        runs the service under mono-service (Ctrl+C stops it)
 set -u
 cd "$(dirname "$0")"
-dotnet build -v q -nologo stubs >/dev/null && dotnet build -v q -nologo tests >/dev/null || { dotnet build -nologo tests | grep -E "error" ; exit 1; }
+dotnet build -nologo -v q -clp:ErrorsOnly stubs && dotnet build -nologo -v q -clp:ErrorsOnly tests || exit 1
 data=$(mktemp -d)
 dotnet stubs/bin/Debug/net10.0/stubs.dll "$data" src/pumaKIOSKService/schema.sql > "$data/stubs.log" 2>&1 &
 stubs=$!
@@ -15,7 +15,7 @@ for port in 1433 8090; do
 done
 export LANG=tr_TR.UTF-8
 if [ "${1:-}" = test ]; then
-	mono ~/.nuget/packages/xunit.runner.console/2.9.3/tools/net48/xunit.console.exe tests/bin/Debug/net48/pumaKIOSKService.Tests.dll -noshadow | tee "$data/test.log"
+	mono "$(dotnet nuget locals global-packages -l | cut -d" " -f2)"xunit.runner.console/2.9.3/tools/net48/xunit.console.exe tests/bin/Debug/net48/pumaKIOSKService.Tests.dll -noshadow | tee "$data/test.log"
 	rc=${PIPESTATUS[0]}
 	grep -o "Total: [0-9]*, Errors: [0-9]*, Failed: [0-9]*" "$data/test.log" | tail -1 | awk -F'[:,] ' '{ print "Tests: " $2 - $6 " passed, " $6 + $4 " failed" }'
 	exit $rc
