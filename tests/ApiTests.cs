@@ -6,7 +6,7 @@ using pumaKIOSKService;
 
 public class ApiTests
 {
-	const string Tamam = "@$!#:>:::<;", Hata = "@$!#:>;;;<;";
+	const string Tamam = "@$!#:>:::<;";
 
 	static string Api(string tip, string ft2, string online, string data)
 	{
@@ -37,16 +37,26 @@ public class ApiTests
 	[Fact]
 	public void Cevrimdisi_siparis_saklanir_hatali_siparis_belge_olmaz()
 	{
-		Ortam.Baslat();
-		int intSatir = Program.datMOC.Rows.Count;
-		Assert.Equal(Hata, Api("JSON", "OFF1", "", "{\"a\":1}"));
-		Assert.Equal(intSatir + 1, Program.datMOC.Rows.Count);
-		Assert.Equal("OFF1", Program.datMOC.Rows[intSatir]["FT2"]);
+		// arsiv kaydi olmadan baslayan servis de cevrimdisi siparisi saklar
+		Ortam.Sql("pumaKIOSK", "UPDATE Arsiv SET Kod = 'YEDEK' WHERE Tip = 'MUTFAKPRINTER' AND Kod = ''");
+		Program.datMOC = null;
+		Ortam.Yeniden();
+		Ortam.Sql("pumaKIOSK", "UPDATE Arsiv SET Kod = '' WHERE Tip = 'MUTFAKPRINTER' AND Kod = 'YEDEK'");
+		Assert.StartsWith(Tamam + "[{\"EvrakNo\":", Api("JSON", "OFF1", "", "{\"a\":1}"));
+		Assert.Equal(1, Program.datMOC.Rows.Count);
+		Assert.Equal("OFF1", Program.datMOC.Rows[0]["FT2"]);
 		Assert.Single(Ortam.Sql("pumaKIOSK", "SELECT * FROM Arsiv WHERE Tip = 'MUTFAKPRINTER' AND Kod = 'OFF1'").Rows);
 
 		int intBelge = Ortam.Sql("pumaKIOSK", "SELECT * FROM POSBelge").Rows.Count;
 		Assert.ThrowsAny<IOException>(() => Api("FT", "F4", "1", Uri.EscapeDataString("{\"status\":\"FALSE\",\"event_type\":\"orderCreate\"}")));
 		Assert.Equal(intBelge, Ortam.Sql("pumaKIOSK", "SELECT * FROM POSBelge").Rows.Count);
 		Assert.Contains("Gelen Data Hatal", File.ReadAllText(AppDomain.CurrentDomain.BaseDirectory + @"log\" + DateTime.Now.ToShortDateString() + ".txt"));
+
+		// seri araligi dolunca numara verilmez
+		Ortam.Sql("pumaKIOSK", "DELETE FROM FTSerisi; INSERT INTO FTSerisi VALUES ('S1', 'F1', 'A', 'Seri A', 700, 700)");
+		string strSiparis = Uri.EscapeDataString("{\"status\":\"TRUE\",\"event_type\":\"orderCreate\",\"grand_total\":0,\"order_rows\":[]}");
+		Assert.Contains("\"EvrakNo\":700", Api("FT", "F5", "1", strSiparis));
+		Assert.ThrowsAny<IOException>(() => Api("FT", "F6", "1", strSiparis));
+		Assert.Empty(Ortam.Sql("pumaKIOSK", "SELECT * FROM POSBelge WHERE EvrakNo > 700 AND EvrakNo < 800").Rows);
 	}
 }

@@ -12,6 +12,7 @@ public class EntegrasyonTests
 	// db: KIOSK veritabani, db + "M": KIOSK tablosunu tutan merkez
 	static KIOSKEntegrasyon Kur(string db, int periyod)
 	{
+		Ortam.Baslat();
 		Ortam.Sql(db + "M", "INSERT INTO KIOSK VALUES ('K', 'U1', 'Ali', 'Veli', '127.0.0.1', '" + db + "', '" + CryptoString.EncryptString("User ID=sa;Password=puma") + "', 1, 2, " + periyod + ")");
 		return new KIOSKEntegrasyon(new SqlConnection(Ortam.Baglanti(db + "M")), null);
 	}
@@ -64,11 +65,20 @@ public class EntegrasyonTests
 		ent.Kontrol();
 		Assert.Equal(Evrak.HATA, Convert.ToInt32(Satir("ent2", 3)["Sonuc"]));
 
-		ent = Kur("ent3", 1);
+		// okunamayan liste KIOSK'u mesgul birakmaz
+		ent = Kur("ent4", 0);
+		Kuyruk("ent4", 1, KOD.CariKart, 1);
+		Ortam.Sql("ent4", "ALTER TABLE StokDepo RENAME TO StokDepoEski");
+		ent.Kontrol();
+		Ortam.Sql("ent4", "ALTER TABLE StokDepoEski RENAME TO StokDepo");
+		ent.Kontrol();
+		Assert.Equal(Evrak.BASARI, Convert.ToInt32(Satir("ent4", 1)["Sonuc"]));
+
+		ent = Kur("ent3", 30);
 		Kuyruk("ent3", 1, KOD.CariKart, 1);
 		ent.Kontrol();
 		Assert.Equal(0, Convert.ToInt32(Satir("ent3", 1)["Durum"]));
-		SystemTime.Simdi = () => DateTime.Now.AddMinutes(2);
+		SystemTime.Simdi = () => DateTime.Now.AddMinutes(31);
 		try
 		{
 			ent.Kontrol();

@@ -27,6 +27,15 @@ static class Ortam
 		for(int i = 0; i < 300 && !Acik(); i++) Thread.Sleep(100);
 	}
 
+	// Servisi durdurup yeniden baslatir
+	public static void Yeniden()
+	{
+		Baslat();
+		typeof(pumaKIOSKService.pumaKIOSKService).GetMethod("OnStop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(m_objServis, null);
+		typeof(pumaKIOSKService.pumaKIOSKService).GetMethod("OnStart", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(m_objServis, new object[] { new string[0] });
+		for(int i = 0; i < 300 && !Acik(); i++) Thread.Sleep(100);
+	}
+
 	public static bool Acik()
 	{
 		try

@@ -97,7 +97,7 @@ namespace pumaKIOSKService
 
 			// Periyoda Önemlilik Sýrasý yazalým. KIOSK Web ekranýndan özel (manuel) API çaðrýldýđýnda 
 			// PeriyodZamaný değeri 0 gelecektir. Bu durumda 0 Bilgi Önemlilik_Sirasý kayýtlarýný geçirecektir.
-			int derinlik = 0;
+			int derinlik = (item.Value.PeriyodDakika > 0) ? 3 : 0;
 			if (item.Value.PeriyodDakika % 3 != 0) derinlik = 1;
 			if (item.Value.PeriyodDakika % 5 != 0) derinlik = 2;
 			//
@@ -117,20 +117,38 @@ namespace pumaKIOSKService
 				return false;
 			}
 			int intBasari = 0, intHata = 0, intBekleyen = 0;
-			pumaEntegrasyon.Servis servis = Servis(item.Value);
-			pumaEntegrasyon.Package data = new pumaEntegrasyon.Package(scn, null, item.Value.Kullanici, true, true);
-			if (data.Kalemler.Count == 0)
+			pumaEntegrasyon.Servis servis;
+			pumaEntegrasyon.Package data;
+			pumaKIOSK_DB.StokDepoList spdList;
+			pumaKIOSK_DB.StokKartiList sstList;
+			pumaKIOSK_DB.CariKartList ckdList;
+			pumaKIOSK_DB.MasrafList mrfList;
+			pumaKIOSK_DB.POSTanimList posList;
+			try
 			{
+				servis = Servis(item.Value);
+				data = new pumaEntegrasyon.Package(scn, null, item.Value.Kullanici, true, true);
+				if (data.Kalemler.Count == 0)
+				{
+					scn.Close();
+					scn.Dispose();
+					item.Value.Mesgul = false;
+					return false;
+				}
+				spdList = new pumaKIOSK_DB.StokDepoList(scn, null, item.Value.KIOSK.Firma);
+				sstList = new pumaKIOSK_DB.StokKartiList(scn, null, item.Value.KIOSK.Firma, "", "", "");
+				ckdList = new pumaKIOSK_DB.CariKartList(scn, null, item.Value.KIOSK.Firma);
+				mrfList = new pumaKIOSK_DB.MasrafList(scn, null, item.Value.KIOSK.Firma);
+				posList = new pumaKIOSK_DB.POSTanimList(scn, null, item.Value.KIOSK.Firma, false);
+			}
+			catch
+			{
+				// Baglanti kapanir ve bu KIOSK bir sonraki kontrolde yeniden entegre edilir
 				scn.Close();
 				scn.Dispose();
 				item.Value.Mesgul = false;
-				return false;
+				throw;
 			}
-            pumaKIOSK_DB.StokDepoList spdList = new pumaKIOSK_DB.StokDepoList(scn, null, item.Value.KIOSK.Firma);
-            pumaKIOSK_DB.StokKartiList sstList = new pumaKIOSK_DB.StokKartiList(scn, null, item.Value.KIOSK.Firma, "", "", "");
-			pumaKIOSK_DB.CariKartList ckdList = new pumaKIOSK_DB.CariKartList(scn, null, item.Value.KIOSK.Firma);
-            pumaKIOSK_DB.MasrafList mrfList = new pumaKIOSK_DB.MasrafList(scn, null, item.Value.KIOSK.Firma);
-            pumaKIOSK_DB.POSTanimList posList = new pumaKIOSK_DB.POSTanimList(scn, null, item.Value.KIOSK.Firma, false);
             foreach (pumaEntegrasyon.Kalem kalem in data.Kalemler)
 			{
 

@@ -24,6 +24,7 @@ namespace pumaKIOSK
 			SqlConnection scn = new SqlConnection(Program.strConStr);
 			string strAralik = " WHERE EvrakNo >= " + ib + ((kb > 0) ? " AND EvrakNo <= " + kb : "");
 			long lngNo = Convert.ToInt64(MsSqlConn.Kayit(scn, null, "SELECT COALESCE(MAX(EvrakNo) + 1, " + ib + ") AS EvrakNo FROM POSBelge" + strAralik)["EvrakNo"]);
+			if(kb > 0 && lngNo > kb) throw new Exception("Fatura serisi araligi doldu : " + ib + " - " + kb);
 			return JSON.JsonEncode(MsSqlConn.Sorgu(scn, null, "INSERT INTO POSBelge (EvrakNo, Tarih, Data) VALUES (" + lngNo + ", " + MsSqlConn.Metin(DateTime.Now.ToString("yyyyMMdd HH:mm:ss")) + ", " + MsSqlConn.Metin(json) + "); SELECT * FROM POSBelge WHERE EvrakNo = " + lngNo));
 		}
 	}

@@ -128,6 +128,11 @@ namespace pumaKIOSKService
 					return false;
 				}
 			}
+			else if(Program.datMOC == null)
+			{
+				Program.datMOC = new DataTable("MOC");
+				Program.datMOC.Columns.AddRange(new DataColumn[] { new DataColumn("IB", typeof(long)), new DataColumn("KB", typeof(long)), new DataColumn("SF"), new DataColumn("FT"), new DataColumn("FT2"), new DataColumn("SR"), new DataColumn("DATA"), new DataColumn("MOC"), new DataColumn("PAYMENT_TYPE"), new DataColumn("POST_DATE", typeof(DateTime)), new DataColumn("YLDZ", typeof(bool)) });
+			}
 			scn.Close();
 			scn.Dispose();
 

@@ -101,7 +101,7 @@ namespace pumaKIOSK_DB
 	{
 		public StokKartiList(SqlConnection scn, SqlTransaction trn, string firma, string grup, string kod, string dil)
 		{
-			foreach(DataRow dr in MsSqlConn.Sorgu(scn, trn, "SELECT * FROM StokKarti WHERE Firma = " + MsSqlConn.Metin(firma)).Rows) Add(new StokKarti(dr));
+			foreach(DataRow dr in MsSqlConn.Sorgu(scn, trn, "SELECT * FROM StokKarti WHERE Firma = " + MsSqlConn.Metin(firma) + ((grup == "") ? "" : " AND Grup = " + MsSqlConn.Metin(grup)) + ((kod == "") ? "" : " AND Kod = " + MsSqlConn.Metin(kod))).Rows) Add(new StokKarti(dr));
 		}
 	}
 

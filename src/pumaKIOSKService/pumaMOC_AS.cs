@@ -70,6 +70,7 @@ namespace pumaKIOSKService
 					} 
 
 					Program.datMOC.Rows.Add(dr);
+					strResponse = CryptoString.EncryptString(m_strTamam + strJsonBelgeleri);
 				}
 			}
 			else

@@ -47,7 +47,8 @@ namespace pumaSistem
 
 	public static class CryptoString
 	{
-		private const string m_strAnahtar = "pumaSistem.CryptoString";
+		// Anahtar servisin config dosyasinin CryptoKey ayarindadir
+		private static string m_strAnahtar { get { return AppConfig.ReadSetting(pumaKIOSKService.Program.strConfigFile, "CryptoKey"); } }
 
 		public static string EncryptString(string metin)
 		{
@@ -177,7 +178,7 @@ namespace pumaSistem
 		public void Kaydet(SqlConnection scn, SqlTransaction trn)
 		{
 			MsSqlConn.Sorgu(scn, trn, "DELETE FROM Arsiv WHERE Tip = " + MsSqlConn.Metin(Tip) + " AND Kod = " + MsSqlConn.Metin(Kod)
-				+ "; INSERT INTO Arsiv (Tip, Kod, Sira, Metin, Surum) VALUES (" + MsSqlConn.Metin(Tip) + ", " + MsSqlConn.Metin(Kod) + ", " + Sira + ", " + MsSqlConn.Metin(Metin) + ", " + Surum + ")");
+				+ "; INSERT INTO Arsiv (Tip, Kod, Sira, Metin, Surum, Veri) VALUES (" + MsSqlConn.Metin(Tip) + ", " + MsSqlConn.Metin(Kod) + ", " + Sira + ", " + MsSqlConn.Metin(Metin) + ", " + Surum + ", " + ((Veri == null) ? "NULL" : "0x" + BitConverter.ToString(Veri).Replace("-", "")) + ")");
 		}
 	}
 }

@@ -2,7 +2,7 @@ CREATE TABLE Ayar (Firma nvarchar(20), Grup nvarchar(50), Kod nvarchar(50), Dege
 CREATE TABLE Arsiv (Tip nvarchar(50), Kod nvarchar(50), Sira int, Metin ntext, Surum int, Veri image);
 CREATE TABLE KIOSK (Firma nvarchar(20), Kod nvarchar(20), Adi nvarchar(50), Soyadi nvarchar(50), EntegrasyonAdres nvarchar(100), EntegrasyonKod nvarchar(50), EntegrasyonKey nvarchar(250), EntegrasyonGrup int, EntegrasyonBirim int, EntegrasyonPeriyod int);
 CREATE TABLE StokDepo (Firma nvarchar(20), ID bigint, Kod nvarchar(20), Adi nvarchar(50));
-CREATE TABLE StokKarti (Firma nvarchar(20), ID bigint, Kod nvarchar(20), Adi nvarchar(50));
+CREATE TABLE StokKarti (Firma nvarchar(20), ID bigint, Grup nvarchar(20), Kod nvarchar(20), Adi nvarchar(50));
 CREATE TABLE CariKart (Firma nvarchar(20), ID bigint, CariKod nvarchar(20), CariAdi nvarchar(100), CariTipi int, OdemeGunu int, Depo bigint, VergiNo nvarchar(20));
 CREATE TABLE Masraf (Firma nvarchar(20), ID bigint, Aciklama nvarchar(100));
 CREATE TABLE MasrafDepo (Firma nvarchar(20), ID bigint, Masraf bigint, MasrafDepoKod nvarchar(20));
