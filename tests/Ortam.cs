@@ -22,18 +22,27 @@ static class Ortam
 		Program.strConfigFile = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "pumaKIOSKService.exe.config");
 		Program.strConStr = MsSqlConn.ReadDefaultSetting(Program.strConfigFile);
 		m_objServis = new pumaKIOSKService.pumaKIOSKService();
-		typeof(pumaKIOSKService.pumaKIOSKService).GetMethod("OnStart", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(m_objServis, new object[] { new string[0] });
-		AppDomain.CurrentDomain.DomainUnload += (s, e) => typeof(pumaKIOSKService.pumaKIOSKService).GetMethod("OnStop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(m_objServis, null);
-		for(int i = 0; i < 300 && !Acik(); i++) Thread.Sleep(100);
+		AppDomain.CurrentDomain.DomainUnload += (s, e) => Cagir("OnStop", null);
+		Calistir();
 	}
 
 	// Servisi durdurup yeniden baslatir
 	public static void Yeniden()
 	{
 		Baslat();
-		typeof(pumaKIOSKService.pumaKIOSKService).GetMethod("OnStop", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(m_objServis, null);
-		typeof(pumaKIOSKService.pumaKIOSKService).GetMethod("OnStart", BindingFlags.NonPublic | BindingFlags.Instance).Invoke(m_objServis, new object[] { new string[0] });
+		Cagir("OnStop", null);
+		Calistir();
+	}
+
+	static void Calistir()
+	{
+		Cagir("OnStart", new object[] { new string[0] });
 		for(int i = 0; i < 300 && !Acik(); i++) Thread.Sleep(100);
+	}
+
+	static void Cagir(string metot, object[] args)
+	{
+		typeof(pumaKIOSKService.pumaKIOSKService).GetMethod(metot, BindingFlags.NonPublic | BindingFlags.Instance).Invoke(m_objServis, args);
 	}
 
 	public static bool Acik()
