@@ -26,7 +26,7 @@ namespace pumaKIOSKService
 		{
 			m_dicData = new Dictionary<string, KIOSKEntegrasyonData>();
 			KIOSKList lstKIOSK = new KIOSKList(scn, trn);
-			foreach (KIOS item in lstKIOSK)
+			foreach (KIOSK item in lstKIOSK)
 			{
 				if (item.EntegrasyonAdres.Trim() == "") continue; // entegrasyon yapýlmayacak
 
@@ -190,7 +190,7 @@ namespace pumaKIOSKService
 					kalem.Evrak.Firma = item.Key;
 					if (obj != null)
 					{
-						IMasterKood imst = obj as IMasterKood;
+						IMasterKod imst = obj as IMasterKod;
 						if (imst != null) imst.Firma = item.Key;
 					}
 					if (kalem.Kod == KOD.Entegrasyon)

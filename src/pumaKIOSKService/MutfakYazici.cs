@@ -29,8 +29,8 @@ namespace pumaKIOSKService
 
         private int PrmStk_MiktarOndalikGetir(SqlConnection scn, SqlTransaction trn, string Firma, string Birim, int Varsayilan)
         {
-            pumaKIOSK_DB.Parametre PrmStk_EkstralarFarkliGorunsun = new pumaKIOSK_DB.Parametre(scn, trn, Firma, "Stok", "MiktarOndalik", Birim, "0", "");
-            return (PrmStk_EkstralarFarkliGorunsun.Deger == "1") ? 2 : Varsayilan;
+            pumaKIOSK_DB.Parametre PrmStk_MiktarOndalik = new pumaKIOSK_DB.Parametre(scn, trn, Firma, "Stok", "MiktarOndalik", Birim, "0", "");
+            return (PrmStk_MiktarOndalik.Deger == "1") ? 2 : Varsayilan;
         }
 
 		// ingilizce karakterleri ayarlamak için

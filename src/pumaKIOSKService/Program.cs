@@ -59,16 +59,16 @@ namespace pumaKIOSKService
 			string strFile = AppDomain.CurrentDomain.BaseDirectory + @"log\" + strToday + ".txt";
 			if(!Directory.Exists(AppDomain.CurrentDomain.BaseDirectory + "log")) Directory.CreateDirectory(AppDomain.CurrentDomain.BaseDirectory + "log");
 
-			using (StreamWriter loogg = new StreamWriter(strFile, true))
+			using (StreamWriter swLog = new StreamWriter(strFile, true))
 			{
 				string strLogLine = "Hata Zamaný : " + DateTime.Now.ToString();
-                loogg.WriteLine(strLogLine);
+                swLog.WriteLine(strLogLine);
                 strLogLine = ex.Source + "," + kaynak;
-                loogg.WriteLine(strLogLine);
+                swLog.WriteLine(strLogLine);
                 strLogLine = "Hata Tanýmý : " + ex.Message;
-                loogg.WriteLine(strLogLine);
-				loogg.WriteLine();
-				loogg.Close();
+                swLog.WriteLine(strLogLine);
+				swLog.WriteLine();
+				swLog.Close();
 			}
 
 		}

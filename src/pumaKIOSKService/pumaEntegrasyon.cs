@@ -148,7 +148,7 @@ namespace pumaEntegrasyon
 	}
 
 	// Tahsilat icin doldurulan cari kalem
-	public class CariKalemTablo : IMasterKood
+	public class CariKalemTablo : IMasterKod
 	{
 		public string Firma { get; set; }
 		public long KalemID, POSID;

@@ -9,19 +9,19 @@ using pumaMerkez;
 
 namespace pumaKIOSK_DB
 {
-	public class KIOS
+	public class KIOSK
 	{
 		public string Firma, Kod, Adi, Soyadi, EntegrasyonAdres, EntegrasyonKod, EntegrasyonKey;
 		public int EntegrasyonGrup, EntegrasyonBirim, EntegrasyonPeriyod;
 	}
 
-	public class KIOSKList : List<KIOS>
+	public class KIOSKList : List<KIOSK>
 	{
 		public KIOSKList(SqlConnection scn, SqlTransaction trn)
 		{
 			foreach(DataRow dr in MsSqlConn.Sorgu(scn, trn, "SELECT * FROM KIOSK").Rows)
 			{
-				Add(new KIOS()
+				Add(new KIOSK()
 					{
 						Firma = dr["Firma"].ToString()
 						, Kod = dr["Kod"].ToString()
@@ -51,7 +51,7 @@ namespace pumaKIOSK_DB
 		public int KIOSK, POS, Yetki;
 	}
 
-	public class StokDepo : IMasterKood
+	public class StokDepo : IMasterKod
 	{
 		public string Firma { get; set; }
 		public long ID;
@@ -78,7 +78,7 @@ namespace pumaKIOSK_DB
 		}
 	}
 
-	public class StokKarti : IMasterKood
+	public class StokKarti : IMasterKod
 	{
 		public string Firma { get; set; }
 		public long ID;
@@ -106,7 +106,7 @@ namespace pumaKIOSK_DB
 	}
 
 	// JSON'a cevrildiginde Durum (1 bulundu, 0 yok) ve Data (satirlari) tasir
-	public class CariKart : IMasterKood
+	public class CariKart : IMasterKod
 	{
 		public string Firma { get; set; }
 		public long ID, Depo;
@@ -153,7 +153,7 @@ namespace pumaKIOSK_DB
 		}
 	}
 
-	public class Masraf : IMasterKood
+	public class Masraf : IMasterKod
 	{
 		public string Firma { get; set; }
 		public long ID;
@@ -197,7 +197,7 @@ namespace pumaKIOSK_DB
 		}
 	}
 
-	public class POSTanim : IMasterKood
+	public class POSTanim : IMasterKod
 	{
 		public string Firma { get; set; }
 		public long ID;

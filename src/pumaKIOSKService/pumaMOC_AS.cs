@@ -27,14 +27,14 @@ namespace pumaKIOSKService
 			string data = ar[8];
 			data = data.Replace("\r\n", "");
 
-            string strSrr = (ar[1] == "FT") ? pumaKIOSK.FirmaDB.FTSerisiGetirFaturalar(ar[2], ar[3], ar[6]) : ""; 
-            string[] strSrrAr = strSrr.Split(';');
+            string strSeri = (ar[1] == "FT") ? pumaKIOSK.FirmaDB.FTSerisiGetirFaturalar(ar[2], ar[3], ar[6]) : ""; 
+            string[] strSeriAr = strSeri.Split(';');
 
             long IBF = 0, KBF = 0;
-			if(strSrrAr.Length > 5)
+			if(strSeriAr.Length > 5)
 			{
-				long.TryParse(strSrrAr[4], out IBF);
-				long.TryParse(strSrrAr[5], out KBF);
+				long.TryParse(strSeriAr[4], out IBF);
+				long.TryParse(strSeriAr[5], out KBF);
 			}
 			string strJsonBelgeleri = pumaKIOSK.FirmaDB.StPOSBelgeleriHQ((ar[1] == "JSON") ? data : Entegrasyon(data), IBF, KBF);
 

@@ -1,6 +1,6 @@
 namespace pumaMerkez
 {
-	public interface IMasterKood
+	public interface IMasterKod
 	{
 		string Firma { get; set; }
 	}
