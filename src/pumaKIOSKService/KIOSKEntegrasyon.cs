@@ -39,7 +39,7 @@ namespace pumaKIOSKService
 					{
 						string strBase = strInstance.Substring(0, intIndex);
 						string strPort = strInstance.Substring(intIndex + 1);
-						strInstance = strBase + "" + item.EntegrasyonKod + @"\SQLEXPRESS:" + strPort;
+						strInstance = strBase + item.EntegrasyonKod + @"\SQLEXPRESS:" + strPort;
 					}
 				}
 
@@ -210,7 +210,7 @@ namespace pumaKIOSKService
 					else
 					{
 						kalem.Evrak.ServerNotlar = StringTool.JoinClear(Environment.NewLine, new string[] { kalem.Evrak.ServerNotlar });
-						pumaEntegrasyon.Talep talep = servis.Entegrasyon(kalem.Evrak);
+						servis.Entegrasyon(kalem.Evrak);
 						kalem.Evrak.Dondur(scn, null);
 						//
 						intBasari++;
@@ -266,32 +266,27 @@ namespace pumaKIOSKService
         private pumaKIOSK_DB.StokDepo Depo(SqlConnection scn, SqlTransaction trn, string firma, pumaKIOSK_DB.StokDepoList liste, long id)
         {
             // Veri tabanýndaki depo bilgisi
-            pumaKIOSK_DB.StokDepo dep = new pumaKIOSK_DB.StokDepo(scn, null, firma, id, false, true, "");
-			return dep;
+            return new pumaKIOSK_DB.StokDepo(scn, null, firma, id, false, true, "");
 		}
 
         private pumaKIOSK_DB.StokKarti Stok(SqlConnection scn, SqlTransaction trn, string firma, pumaKIOSK_DB.StokKartiList liste, long id)
         {
-            pumaKIOSK_DB.StokKarti skr = new pumaKIOSK_DB.StokKarti(scn, null, firma, id, false, "");
-			return skr;
+            return new pumaKIOSK_DB.StokKarti(scn, null, firma, id, false, "");
 		}
 
         private pumaKIOSK_DB.CariKart Cari(SqlConnection scn, SqlTransaction trn, string firma, pumaKIOSK_DB.CariKartList liste, long id)
         {
-            pumaKIOSK_DB.CariKart ckr = new pumaKIOSK_DB.CariKart(scn, trn, firma, id, false, "");
-			return ckr;
+            return new pumaKIOSK_DB.CariKart(scn, trn, firma, id, false, "");
 		}
 
         private pumaKIOSK_DB.Masraf Masraf(SqlConnection scn, SqlTransaction trn, string firma, pumaKIOSK_DB.MasrafList liste, long id, bool merkez)
         {
-            pumaKIOSK_DB.Masraf mrf = new pumaKIOSK_DB.Masraf(scn, null, firma, id, merkez, "");
-            return mrf;
+            return new pumaKIOSK_DB.Masraf(scn, null, firma, id, merkez, "");
         }
 
         private pumaKIOSK_DB.POSTanim POS(SqlConnection scn, SqlTransaction trn, string firma, pumaKIOSK_DB.POSTanimList liste, long id)
         {
-            pumaKIOSK_DB.POSTanim pst = new pumaKIOSK_DB.POSTanim(scn, null, firma, id, false, "");
-            return pst;
+            return new pumaKIOSK_DB.POSTanim(scn, null, firma, id, false, "");
         }
 
         private pumaEntegrasyon.CariKalemTablo Tahsilat(SqlConnection scn, SqlTransaction trn, string firma, pumaKIOSK_DB.IslemKalemList liste, long id)
@@ -311,9 +306,9 @@ namespace pumaKIOSKService
 					pumaKIOSK_DB.Masraf mr = new pumaKIOSK_DB.Masraf(scn, trn, firma, ma.Masraf, false, "");
 					//
 					cch.Firma = firma;
-					cch.KalemID = (long)ikd.GrupID;
+					cch.KalemID = ikd.GrupID;
 					cch.Tipi = (ck.CariTipi == 1) ? 11 : 22;
-					cch.Multiplier = (int)ikd.Multiplier;
+					cch.Multiplier = ikd.Multiplier;
 					cch.Tarih = ikd.Tarih;
 					cch.Kopuz = ikd.Kopuz;
 					cch.Merkez = ikd.Merkez;

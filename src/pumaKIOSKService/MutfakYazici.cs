@@ -65,8 +65,7 @@ namespace pumaKIOSKService
 			if(row == null)
 			{
 				// Miktar OndalikHane kontrolü
-                string strFirma = kalem.Firma, strBirim = kalem.StkBirim;
-                int intMOnd = this.PrmStk_MiktarOndalikGetir(scn, trn, strFirma, strBirim, 0);
+                int intMOnd = this.PrmStk_MiktarOndalikGetir(scn, trn, kalem.Firma, kalem.StkBirim, 0);
                 // Ekle
 				m_datKalem.Rows.Add(new object[]{
 					masano
@@ -90,8 +89,7 @@ namespace pumaKIOSKService
 			foreach(DataRow dr in m_datKalem.Rows)
 			{
 				if(dr.RowState == DataRowState.Deleted) continue;
-                string strSatir = this.SatirYaz(dr);
-				strData += strSatir + Environment.NewLine;
+				strData += this.SatirYaz(dr) + Environment.NewLine;
 			}
 			return strData;
 		}

@@ -61,12 +61,9 @@ namespace pumaKIOSKService
 
 			using (StreamWriter swLog = new StreamWriter(strFile, true))
 			{
-				string strLogLine = "Hata Zamaný : " + DateTime.Now.ToString();
-                swLog.WriteLine(strLogLine);
-                strLogLine = ex.Source + "," + kaynak;
-                swLog.WriteLine(strLogLine);
-                strLogLine = "Hata Tanýmý : " + ex.Message;
-                swLog.WriteLine(strLogLine);
+				swLog.WriteLine("Hata Zamaný : " + DateTime.Now.ToString());
+                swLog.WriteLine(ex.Source + "," + kaynak);
+                swLog.WriteLine("Hata Tanýmý : " + ex.Message);
 				swLog.WriteLine();
 				swLog.Close();
 			}

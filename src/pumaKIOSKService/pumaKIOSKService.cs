@@ -230,8 +230,7 @@ namespace pumaKIOSKService
 			}
 
 			string strView = "vwAPI";
-			DateTime dtTarih = DateTime.Now;
-			dtTarih = dtTarih.AddDays(-1); // Günün bir önceki aktarýlan datalarý
+			DateTime dtTarih = DateTime.Now.AddDays(-1); // Günün bir önceki aktarýlan datalarý
 			string strTarih = strView + "_" + dtTarih.ToString("yyyyMMdd");
 
 			string strCommand = "SELECT * FROM [" + strTarih + "] ORDER BY Saat";

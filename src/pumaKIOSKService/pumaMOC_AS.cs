@@ -24,8 +24,7 @@ namespace pumaKIOSKService
 			if(ar.Length < 9) return;
 			string strResponse = null;
 
-			string data = ar[8];
-			data = data.Replace("\r\n", "");
+			string data = ar[8].Replace("\r\n", "");
 
             string strSeri = (ar[1] == "FT") ? pumaKIOSK.FirmaDB.FTSerisiGetirFaturalar(ar[2], ar[3], ar[6]) : ""; 
             string[] strSeriAr = strSeri.Split(';');
@@ -87,8 +86,7 @@ namespace pumaKIOSKService
             OrderData od = JSON.JsonDecode<OrderData>(data);
 
             if (od.status.Equals("FALSE")) {
-                string hata = JSON.JsonEncode(od);
-                throw new Exception("Gelen Data Hatalý!" + Environment.NewLine + "Hata :" + hata);
+                throw new Exception("Gelen Data Hatalý!" + Environment.NewLine + "Hata :" + JSON.JsonEncode(od));
             }
 
             if (od.event_type.Trim().Equals("orderCreate"))
@@ -132,7 +130,7 @@ namespace pumaKIOSKService
             {
                 if(addr[i].Trim().StartsWith("/") && i + 1 < addr.Length)
                 {
-                    ilce = addr[i+1].ToString();
+                    ilce = addr[i+1];
                 }
             }
             od.city = ilce;
@@ -142,8 +140,7 @@ namespace pumaKIOSKService
 
             //Check Hedef Firma
             pumaKIOSK_DB.CariKart CK = new CariKart(new SqlConnection(Program.strConStr), null, od.vendor_tax_id, false, "");
-            string CariHedef = JSON.JsonEncode(CK);
-            JsonObject objHedef = JSON.JsonDecode<JsonObject>(CariHedef);
+            JsonObject objHedef = JSON.JsonDecode<JsonObject>(JSON.JsonEncode(CK));
             if (objHedef.Durum == 1)
             {
                 finaljson = finaljson.Replace("FIRMAKODU", objHedef.Data[0]["CariKod"].ToString());
@@ -152,8 +149,7 @@ namespace pumaKIOSKService
             
             //Check Hedef Depo
             pumaKIOSK_DB.Magaza MAG = new pumaKIOSK_DB.Magaza(new SqlConnection(Program.strConStr), null, CK.Depo, false, "");
-            string MagazaHedef = JSON.JsonEncode(MAG);
-            JsonObject objMag_Hedef = JSON.JsonDecode<JsonObject>(MagazaHedef);
+            JsonObject objMag_Hedef = JSON.JsonDecode<JsonObject>(JSON.JsonEncode(MAG));
             if (objMag_Hedef.Durum == 1)
              {
                 finaljson = finaljson.Replace("DEPOKODU", objMag_Hedef.Data[0]["MagazaKod"].ToString());

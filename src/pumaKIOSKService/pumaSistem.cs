@@ -48,16 +48,16 @@ namespace pumaSistem
 	public static class CryptoString
 	{
 		// Anahtar servisin config dosyasinin CryptoKey ayarindadir
-		private static string m_strAnahtar { get { return AppConfig.ReadSetting(pumaKIOSKService.Program.strConfigFile, "CryptoKey"); } }
+		private static string Anahtar { get { return AppConfig.ReadSetting(pumaKIOSKService.Program.strConfigFile, "CryptoKey"); } }
 
 		public static string EncryptString(string metin)
 		{
-			return Convert.ToBase64String(AES(Encoding.UTF8.GetBytes(metin), m_strAnahtar, true));
+			return Convert.ToBase64String(AES(Encoding.UTF8.GetBytes(metin), Anahtar, true));
 		}
 
 		public static string DecryptString(string metin)
 		{
-			return Encoding.UTF8.GetString(AES(Convert.FromBase64String(metin), m_strAnahtar, false));
+			return Encoding.UTF8.GetString(AES(Convert.FromBase64String(metin), Anahtar, false));
 		}
 
 		public static byte[] DecryptAES(byte[] data, string key)
